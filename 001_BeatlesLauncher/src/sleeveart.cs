@@ -187,7 +187,7 @@ public sealed class SleeveArt : Control {
         const int width=380,height=628;
         var rect=new Rectangle(0,0,width,height);
         g.SmoothingMode=SmoothingMode.AntiAlias;
-        g.TextRenderingHint=System.Text.TextRenderingHint.AntiAliasGridFit;
+        g.TextRenderingHint=System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
         using (GraphicsPath clip=Aero.Round(new RectangleF(0,0,width-1,height-1),17)) {
             g.SetClip(clip);
             using (var sky=new LinearGradientBrush(rect,Color.White,Color.Teal,90f)) {
