@@ -19,12 +19,11 @@ static class Fixture {
     public static readonly string Xex = Path.Combine(Game, "default.xex");
     public static readonly string Logs = Path.Combine(Root, "logs");
 
-    /// <summary>Saves settings the way the launcher does and returns them as LoadSettings reads them.</summary>
-    public static Settings Save(Action<Settings> change) {
+    /// <summary>Saves settings for the stand-in game the way the launcher does.</summary>
+    public static void Save(Action<Settings> change) {
         var settings = new Settings { XexPath = Xex };
         change(settings);
         GameFiles.WriteJson(GameFiles.SettingsPath, settings);
-        return GameFiles.LoadSettings();
     }
 
     /// <summary>Runs the launcher's Main, as the command line does.</summary>
