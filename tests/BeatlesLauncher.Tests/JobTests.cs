@@ -23,6 +23,22 @@ public class JobTests {
     }
 
     [Fact]
+    public void PlayStartsTheGameWithTheSavedSettingsAndShowsTheLauncherAgainWhenItCloses() {
+        Fixture.Save(s => { s.Width = 1920; s.Height = 1080; s.ResolutionScale = 2; });
+        Fixture.ClearLogs();
+        using (var form = Fixture.Form(() => new LauncherForm(null, false))) {
+            Button play = Fixture.All(form).OfType<AeroButton>().Single(b => b.Text == "Play");
+            Fixture.Until(() => play.Enabled);
+            play.PerformClick();
+            Fixture.Until(() => Fixture.All(form).Any(c => c is Label && c.Text == "Game closed. Ready to play again."), 20);
+            Assert.True(form.Visible && play.Enabled);
+            string[] log = Fixture.GameLog();
+            Assert.Contains("--resolution_scale=2", log);
+            Assert.Contains("--window_width=1920", log);
+        }
+    }
+
+    [Fact]
     public void CheckFindsTheGameReady() {
         CheckResult result = GameFiles.Check(Fixture.Xex);
         Assert.True(result.Ready, result.Message);
