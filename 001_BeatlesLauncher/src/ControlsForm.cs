@@ -367,9 +367,9 @@ public sealed class ControlsForm : ResponsiveWindow {
         foreach (var pair in keyButtons) {
             pair.Value.Text = pending==pair.Key ? "Press input…" : selected=="keyboard" && selectedPlayer==0 ? BeatlesLauncher.Controls.Display(bindings[pair.Key])
                 : string.IsNullOrEmpty(selected) ? "Unassigned" : ControllerDevices.Display(bindings[pair.Key]);
-            // Player 1 can still edit while unassigned. Other players' buttons stay disabled until
-            // a controller is chosen.
-            pair.Value.Enabled = !string.IsNullOrEmpty(selected) || selectedPlayer==0;
+            // Every player's buttons stay disabled until the keyboard or a controller is chosen, as
+            // an unassigned device has nothing to capture from.
+            pair.Value.Enabled = !string.IsNullOrEmpty(selected);
             ((AeroButton)pair.Value).Highlight = pending==pair.Key;
         }
         var problem = Problem();

@@ -145,7 +145,7 @@ namespace BeatlesLauncher
         {
             // Under a client height of S(620), the rules and the sleeve art are hidden and the
             // heading and gaps shrink.
-            bool compact = height < S(620);
+            bool compact = height < S(620); homeRule.Visible = homeRule2.Visible = !compact;
             int left = railWidth + S(44), contentWidth = Math.Max(S(240), Math.Min(S(520), width - left - S(44))), y = S(40);
             Place(crumb, left, y, Math.Max(1, contentWidth - S(110)), S(24));
             Place(chip, left + contentWidth - S(106), y, S(106), S(24));
@@ -759,8 +759,8 @@ namespace BeatlesLauncher
                 settings.Width = previousWidth; settings.Height = previousHeight; settings.ResolutionScale = previousScale;
                 settings.AnisotropicOverride = previousAnisotropic; settings.AntiAliasing = previousAntiAliasing;
                 // RefreshGraphicsControls does not touch the resolution combo, so it is restored
-                // here.
-                resolution.SelectedIndex = ResolutionIndex(previousWidth, previousHeight); RefreshGraphicsControls();
+                // here, under the guard so that its handler does not save again.
+                updatingGraphicsControls = true; resolution.SelectedIndex = ResolutionIndex(previousWidth, previousHeight); updatingGraphicsControls = false; RefreshGraphicsControls();
             }
         }
 

@@ -54,8 +54,8 @@ internal static class Program {
             return 0;
         } catch(Exception ex) {
             // In command-line modes the exception text goes to the file named by the second
-            // argument instead of a dialog.
-            if (args.Length>1 && args[0].StartsWith("--")) File.WriteAllText(args[1],ex.ToString());
+            // argument instead of a dialog. --xex names the game, so it gets the dialog.
+            if (args.Length>1 && args[0].StartsWith("--") && args[0]!="--xex") File.WriteAllText(args[1],ex.ToString());
             else MessageBox.Show(ex.Message,"The Beatles: Rock Band PC",MessageBoxButtons.OK,MessageBoxIcon.Error);
             return 1;
         }

@@ -132,8 +132,9 @@ public sealed class SleeveArt : Control {
     }
     Bitmap Photo() {
         // The resource is looked up only once. A missing or unreadable resource leaves photo null,
-        // and the drawn cover is used from then on.
-        if (!photoTried) { photoTried=true; try { using (Stream s=typeof(SleeveArt).Assembly.GetManifestResourceStream("BeatlesLauncher.Cover.jpg")) if (s!=null) photo=new Bitmap(s);} catch{} }
+        // and the drawn cover is used from then on. The photo is copied out of the stream-backed
+        // bitmap, because GDI+ needs the source stream open for that bitmap's whole life.
+        if (!photoTried) { photoTried=true; try { using (Stream s=typeof(SleeveArt).Assembly.GetManifestResourceStream("BeatlesLauncher.Cover.jpg")) if (s!=null) using (Bitmap decoded=new Bitmap(s)) photo=new Bitmap(decoded);} catch{} }
         return photo;
     }
     protected override void OnPaint(PaintEventArgs e) {

@@ -141,6 +141,13 @@ public class JobTests {
             Assert.Equal(1, Fixture.Launcher("--launch-once", output, Fixture.Xex));
             Assert.StartsWith("System.IO.IOException", File.ReadAllText(output));
         } finally { Directory.Delete(GameFiles.SettingsPath, true); }
+        // --xex names the game, not an output file: a launch with no display to open its window on
+        // leaves the game as it was.
+        string game = Fixture.CopyGame(); byte[] before = File.ReadAllBytes(game);
+        var start = new ProcessStartInfo("mono", "\"" + typeof(LauncherForm).Assembly.Location + "\" --xex \"" + game + "\"") { UseShellExecute = false, RedirectStandardError = true };
+        start.EnvironmentVariables.Remove("DISPLAY");
+        using (Process launch = Process.Start(start)) { launch.StandardError.ReadToEnd(); launch.WaitForExit(); }
+        Assert.Equal(before, File.ReadAllBytes(game));
     }
 
     static string Package(string folder, string magic, string name) {
