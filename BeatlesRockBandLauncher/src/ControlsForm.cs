@@ -17,8 +17,8 @@ public sealed class ControlsForm : ResponsiveWindow {
     private readonly Dictionary<string, Button> keyButtons = new Dictionary<string, Button>();
     private readonly List<Control[]> rows = new List<Control[]>();
     private Dictionary<string, string> bindings;
-    private ComboBox device, instrument, player, microphone, micGain, micGate, micLatency;
-    private Label microphoneLabel, micGainLabel, micGateLabel, micLatencyLabel;
+    private ComboBox device, instrument, player, microphone, micGain, audioBuffer, micLatency;
+    private Label microphoneLabel, micGainLabel, audioBufferLabel, micLatencyLabel;
     private Label title, hint, deviceLabel, instrumentLabel, playerLabel, deviceStatus, message, groupTitle, menuTitle;
     private Button refresh, reset, cancel, save;
     private AeroPane body;
@@ -155,10 +155,10 @@ public sealed class ControlsForm : ResponsiveWindow {
             microphoneValue=((InputDevice)microphone.SelectedItem).Id; };
         body.Controls.Add(microphone);
         micGainLabel = AddLabel(body,"Mic volume",10,Aero.Muted);
-        micGateLabel = AddLabel(body,"Game audio delay",10,Aero.Muted);
+        audioBufferLabel = AddLabel(body,"Game audio delay",10,Aero.Muted);
         micLatencyLabel = AddLabel(body,"Mic delay",10,Aero.Muted);
         micGain = MakeChoice(new[] { 10,25,50,75,100,150,200,300 }, v => v+"%", gainValue, v=>gainValue=v);
-        micGate = MakeChoice(new[] { 4,5,6,8,12 }, v => v==8?"Normal (~43 ms)":v==6?"Reduced (~32 ms)":v==5?"Low (~27 ms)":v==4?"Lowest (~21 ms)":"Safe (~64 ms)", bufferValue, v=>bufferValue=v);
+        audioBuffer = MakeChoice(new[] { 4,5,6,8,12 }, v => v==8?"Normal (~43 ms)":v==6?"Reduced (~32 ms)":v==5?"Low (~27 ms)":v==4?"Lowest (~21 ms)":"Safe (~64 ms)", bufferValue, v=>bufferValue=v);
         micLatency = MakeChoice(new[] { 5,10,20,40,80 }, v => v+" ms"+(v==5?" (lowest)":""), latencyValue, v=>latencyValue=v);
         refresh = Aero.Button("Refresh devices", Rectangle.Empty, false);
         refresh.Click += delegate { RefreshDevices(true); RefreshMicrophones(); };
@@ -295,41 +295,40 @@ public sealed class ControlsForm : ResponsiveWindow {
         Place(body,outer,S(43),actions,Math.Max(S(80),actionY-S(57))); body.Inset=S(16);
         // Room for the vertical scroll bar is always kept, so content does not shift when the bar
         // appears.
-        int w2=actions-SystemInformation.VerticalScrollBarWidth-S(36), y=0;
-        Place(title,0,y,w2,S(55)); y+=S(62);
-        int usageHeight=TextHeight(hint,w2,30); Place(hint,0,y,w2,usageHeight);
-        y+=usageHeight+S(14);
+        int width=actions-SystemInformation.VerticalScrollBarWidth-S(36), y=0;
+        Place(title,0,y,width,S(55)); y+=S(62);
+        int hintHeight=TextHeight(hint,width,30); Place(hint,0,y,width,hintHeight);
+        y+=hintHeight+S(14);
         int control=Math.Max(S(35), device.PreferredHeight);
-        if (w2>=S(650)) {
-            Place(playerLabel,0,y,S(90),S(24)); Place(instrumentLabel,S(108),y,S(130),S(24)); Place(deviceLabel,S(258),y,w2-S(408),S(24));
+        if (width>=S(650)) {
+            Place(playerLabel,0,y,S(90),S(24)); Place(instrumentLabel,S(108),y,S(130),S(24)); Place(deviceLabel,S(258),y,width-S(408),S(24));
             y+=S(29);
-            Place(player,0,y,S(96),control); Place(instrument,S(108),y,S(138),control); Place(device,S(258),y,w2-S(420),control);
-            Place(refresh,w2-S(150),y,S(150),control); y+=control+S(10);
+            Place(player,0,y,S(96),control); Place(instrument,S(108),y,S(138),control); Place(device,S(258),y,width-S(420),control);
+            Place(refresh,width-S(150),y,S(150),control); y+=control+S(10);
         } else {
-            Place(playerLabel,0,y,w2,S(24)); y+=S(28);Place(player,0,y,w2,control); y+=control+S(10);
-            Place(instrumentLabel,0,y,w2,S(24)); y+=S(28);Place(instrument,0,y,w2,control); y+=control+S(12);
-            Place(deviceLabel,0,y,w2,S(24)); y+=S(28); Place(device,0,y,w2,control); y+=control+S(8);
+            Place(playerLabel,0,y,width,S(24)); y+=S(28);Place(player,0,y,width,control); y+=control+S(10);
+            Place(instrumentLabel,0,y,width,S(24)); y+=S(28);Place(instrument,0,y,width,control); y+=control+S(12);
+            Place(deviceLabel,0,y,width,S(24)); y+=S(28); Place(device,0,y,width,control); y+=control+S(8);
             Place(refresh,0,y,S(160),S(36)); y+=S(44);
         }
-        int statusHeight=TextHeight(deviceStatus,w2,30); Place(deviceStatus,0,y,w2,statusHeight); y+=statusHeight+S(12);
-        // Despite its name, keyboardPlayer means player 1. Only player 1 has microphone and audio
-        // settings.
-        bool keyboardPlayer = selectedPlayer==0; microphoneLabel.Visible=keyboardPlayer; microphone.Visible=keyboardPlayer;
-        foreach(var control2 in new Control[]{micGainLabel,micGateLabel,micLatencyLabel,micGain,micGate,micLatency}) control2.Visible=keyboardPlayer;
-        if(keyboardPlayer) {
-            Place(microphoneLabel,0,y,w2,S(24)); y+=S(28); Place(microphone,0,y,w2,control); y+=control+S(10);
-            int audioW=(w2-S(24))/3;
-            Place(micGainLabel,0,y,audioW,S(24));Place(micGateLabel,audioW+S(12),y,audioW,S(24));Place(micLatencyLabel,2*(audioW+S(12)),y,audioW,S(24));
-            y+=S(28);Place(micGain,0,y,audioW,control);Place(micGate,audioW+S(12),y,audioW,control);Place(micLatency,2*(audioW+S(12)),y,audioW,control);
+        int statusHeight=TextHeight(deviceStatus,width,30); Place(deviceStatus,0,y,width,statusHeight); y+=statusHeight+S(12);
+        // Only player 1 has microphone and audio settings.
+        bool firstPlayer = selectedPlayer==0; microphoneLabel.Visible=firstPlayer; microphone.Visible=firstPlayer;
+        foreach(var audioControl in new Control[]{micGainLabel,audioBufferLabel,micLatencyLabel,micGain,audioBuffer,micLatency}) audioControl.Visible=firstPlayer;
+        if(firstPlayer) {
+            Place(microphoneLabel,0,y,width,S(24)); y+=S(28); Place(microphone,0,y,width,control); y+=control+S(10);
+            int audioW=(width-S(24))/3;
+            Place(micGainLabel,0,y,audioW,S(24));Place(audioBufferLabel,audioW+S(12),y,audioW,S(24));Place(micLatencyLabel,2*(audioW+S(12)),y,audioW,S(24));
+            y+=S(28);Place(micGain,0,y,audioW,control);Place(audioBuffer,audioW+S(12),y,audioW,control);Place(micLatency,2*(audioW+S(12)),y,audioW,control);
             y+=control+S(14);
         }
         // Two columns only from S(680). Below that, the menu card stacks under the pads card.
-        bool columns=w2>=S(680); int gap=S(18), cardW=columns ? (w2-gap)/2 : w2;
+        bool columns=width>=S(680); int gap=S(18), cardW=columns ? (width-gap)/2 : width;
         int leftHeight=ArrangeCard(pads,groupTitle,cardW), rightHeight=ArrangeCard(menu,menuTitle,cardW);
         Place(pads,0,y,cardW,leftHeight);
         Place(menu,columns?cardW+gap:0,columns?y:y+leftHeight+S(14),cardW,rightHeight);
         y+=columns?Math.Max(leftHeight,rightHeight):leftHeight+S(14)+rightHeight; y+=S(14);
-        int noteHeight=TextHeight(message,w2,65); Place(message,0,y,w2,noteHeight);
+        int noteHeight=TextHeight(message,width,65); Place(message,0,y,width,noteHeight);
         // The scroll height follows the last item placed, so any new control must advance y before
         // this line.
         body.AutoScrollMinSize=new Size(0,y+noteHeight+S(28));
