@@ -206,14 +206,14 @@ namespace BeatlesLauncher {
     protected override bool ShowWithoutActivation{get{return preview;}}
     protected override void LayoutContent(){
       if(close==null)return;ChromeLayout();
-      int pad=S(24),innerW=ClientSize.Width-pad*2,innerX=0,buttonH=S(42);
+      int pad=S(24),innerW=ClientSize.Width-pad*2,buttonH=S(42);
       // The close button gets at most 128 scaled pixels or 40% of the width left after the gap. At
       // innerW 712 that is min(128, 278) = 128, leaving 568 for the add button.
       int closeW=Math.Min(S(128),(innerW-S(16))*40/100),addW=innerW-S(16)-closeW;
       Place(add,pad,ClientSize.Height-pad-buttonH,addW,buttonH);
       Place(close,pad+addW+S(16),ClientSize.Height-pad-buttonH,closeW,buttonH);
       Place(body,pad,S(48),innerW,Math.Max(S(80),ClientSize.Height-pad-S(108)));
-      body.Inset=S(16);int w=innerW-SystemInformation.VerticalScrollBarWidth-S(36),y=innerX;
+      body.Inset=S(16);int w=innerW-SystemInformation.VerticalScrollBarWidth-S(36),y=0;
       int titleH=TextHeight(title,w,48);Place(title,0,y,w,titleH);y+=titleH+S(12);
       int hintH=TextHeight(hint,w,72);Place(hint,0,y,w,hintH);y+=hintH+S(16);
       // The list fills the remaining height but never drops below 130 scaled pixels. Body

@@ -334,8 +334,8 @@ namespace BeatlesLauncher {
             var close = new AeroButton { Bounds = new Rectangle(ClientSize.Width - 48, 14, 30, 28), Chrome = 2, TabStop = false, AccessibleName = "Close", Anchor = AnchorStyles.Top | AnchorStyles.Right };
             close.Click += delegate { Close(); }; Controls.Add(close);
             if (minimize) {
-                var minimum = new AeroButton { Bounds = new Rectangle(ClientSize.Width - 83, 14, 30, 28), Chrome = 1, TabStop = false, AccessibleName = "Minimize", Anchor = AnchorStyles.Top | AnchorStyles.Right };
-                minimum.Click += delegate { WindowState = FormWindowState.Minimized; }; Controls.Add(minimum);
+                var minimizeButton = new AeroButton { Bounds = new Rectangle(ClientSize.Width - 83, 14, 30, 28), Chrome = 1, TabStop = false, AccessibleName = "Minimize", Anchor = AnchorStyles.Top | AnchorStyles.Right };
+                minimizeButton.Click += delegate { WindowState = FormWindowState.Minimized; }; Controls.Add(minimizeButton);
             }
         }
         /// <summary>

@@ -113,10 +113,10 @@ public sealed class NavItem : Button {
         if(Width<8 || Height<8) return;
         g.SmoothingMode=SmoothingMode.AntiAlias; g.TextRenderingHint=TextRenderingHint.ClearTypeGridFit;
         float s=Math.Max(.75f,UiScale); RectangleF r=new RectangleF(1,1,Width-3,Height-3);
-        Color a1=Selected?Color.FromArgb(238,110,60,124):Color.FromArgb(214,92,52,108);
-        Color a2=Selected?Color.FromArgb(238,74,36,90):Color.FromArgb(214,58,30,74);
-        if(hover){a1=Aero.Mix(a1,Color.White,.1f);a2=Aero.Mix(a2,Color.White,.08f);} if(pressed){a1=Aero.Mix(a1,Color.Black,.12f);a2=Aero.Mix(a2,Color.Black,.12f);} using(var path=Aero.Round(r,10*s)) {
-            using(var b=new LinearGradientBrush(r,a1,a2,90)) g.FillPath(b,path);
+        Color top=Selected?Color.FromArgb(238,110,60,124):Color.FromArgb(214,92,52,108);
+        Color bottom=Selected?Color.FromArgb(238,74,36,90):Color.FromArgb(214,58,30,74);
+        if(hover){top=Aero.Mix(top,Color.White,.1f);bottom=Aero.Mix(bottom,Color.White,.08f);} if(pressed){top=Aero.Mix(top,Color.Black,.12f);bottom=Aero.Mix(bottom,Color.Black,.12f);} using(var path=Aero.Round(r,10*s)) {
+            using(var b=new LinearGradientBrush(r,top,bottom,90)) g.FillPath(b,path);
             using(var pen=new Pen(Selected?Aero.Coral:hover?Color.FromArgb(230,255,226,150):Color.FromArgb(150,236,106,120),Selected?2f:1.2f)) g.DrawPath(pen,path);
         }
         float x=18*s,icon=22*s; Glyphs.Draw(g,GlyphKind,new RectangleF(x,(Height-icon)/2,icon,icon),Selected||hover?Aero.Gold:Aero.Ink,1.5f*s);

@@ -129,7 +129,7 @@ public sealed class GlassSlider : Control {
         using (Pen p = new Pen(Color.FromArgb(88,52,100), 5)) { p.StartCap = p.EndCap = LineCap.Round; g.DrawLine(p, 10, y, Width - 10, y); }
         // The coloured fill is drawn only when the thumb is past the left end, which means Value
         // is above 0.
-        if (x > 10) using (LinearGradientBrush b = new LinearGradientBrush(new RectangleF(9, y - 3, Math.Max(2, x - 8), 6), Color.FromArgb(236,106,120), Color.FromArgb(255,214,110), 0f))
+        if (x > 10) using (LinearGradientBrush b = new LinearGradientBrush(new RectangleF(9, y - 3, Math.Max(2, x - 8), 6), Aero.Coral, Aero.Gold, 0f))
             using (Pen p = new Pen(b, 5)) { p.StartCap = p.EndCap = LineCap.Round; g.DrawLine(p, 10, y, x, y); }
         using (SolidBrush s = new SolidBrush(Color.FromArgb(80,6,0,14))) g.FillEllipse(s, x - 9, y - 7, 18, 18);
         using (LinearGradientBrush h = new LinearGradientBrush(new RectangleF(x - 8, y - 9, 16, 18), Color.FromArgb(255,252,236), Color.FromArgb(255,214,160), 90f)) g.FillEllipse(h, x - 8, y - 9, 16, 18);
@@ -216,7 +216,7 @@ public sealed class FileDisplay : Control {
         // The artwork is laid out for a control 62 units tall. At Height 31, s is 0.5, so Width
         // 200 gives w = 400 units.
         float s = Height / 62f; g.ScaleTransform(s, s); float w = Width / s;
-        using (LinearGradientBrush fi = new LinearGradientBrush(new RectangleF(14, 15, 29, 29), Color.FromArgb(255, 238, 160), Color.FromArgb(236, 106, 120), 45f)) g.FillEllipse(fi, 14, 15, 29, 29);
+        using (LinearGradientBrush fi = new LinearGradientBrush(new RectangleF(14, 15, 29, 29), Color.FromArgb(255, 238, 160), Aero.Coral, 45f)) g.FillEllipse(fi, 14, 15, 29, 29);
         using (Pen p = new Pen(Color.FromArgb(255, 226, 200))) g.DrawEllipse(p, 14, 15, 29, 29);
         using (SolidBrush b = new SolidBrush(Aero.Plum)) g.FillEllipse(b, 26, 27, 5, 5);
         using (Font f = Aero.UI(11, FontStyle.Bold)) Aero.Text(g, string.IsNullOrEmpty(value) ? "Choose your game" : Path.GetFileName(value), f, Aero.Ink, new RectangleF(55, 7, w - 68, 25), StringAlignment.Near);

@@ -242,8 +242,7 @@ public sealed class SleeveArt : Control {
                 using (var ink=new SolidBrush(Aero.Ink)) g.FillPath(ink,letterform);
             }
             using (var credit=Aero.UI(12,FontStyle.Bold)) {
-                string roles="R O C K   B A N D";
-                Aero.Text(g,roles,credit,Aero.Ink,new RectangleF(0,208,width,30),StringAlignment.Center);
+                Aero.Text(g,"R O C K   B A N D",credit,Aero.Ink,new RectangleF(0,208,width,30),StringAlignment.Center);
             }
             using (var credit=Aero.UI(9,FontStyle.Regular)) Aero.Text(g,"F O R   P C",credit,Color.FromArgb(54,109,109),new RectangleF(0,243,width,25),StringAlignment.Center);
             using (var credit=Aero.UI(8.3f,FontStyle.Regular)) Aero.Text(g,"THE BEATLES : ROCK BAND",credit,Color.FromArgb(210,240,251,223),new RectangleF(0,height-47,width,25),StringAlignment.Center);
